@@ -113,6 +113,7 @@ namespace TestConsoleApp.Tests
 
                 Assert.Contains(">151.17<", Encoding.UTF8.GetString(_data));
                 Assert.Equal(GetReportText(_report), GetReportText((Report)_serializer.Deserialize(_fileName)));
+                Assert.DoesNotContain("Created", Encoding.UTF8.GetString(new MMSpreadSerializer(typeof(ReportRow)).Serialize(new ReportRow())));
             }
             finally
             {

@@ -39,8 +39,7 @@ namespace MichelMax.Library.Spread.Serialization
         public byte[] Serialize(object Value)
         {
             byte[] _result = null;
-            MMWorkbookAttribute _workbook = _serializableType.GetCustomAttribute<MMWorkbookAttribute>();
-            DateTime _created = DateTime.Parse(_workbook.Created, CultureInfo.InvariantCulture);
+            MMWorkbookAttribute _workbook = _serializableType.GetCustomAttribute<MMWorkbookAttribute>() ?? new MMWorkbookAttribute();
 
             using (MemoryStream _stream = new MemoryStream())
             {
@@ -54,7 +53,10 @@ namespace MichelMax.Library.Spread.Serialization
                     _writer.WriteStartElement("DocumentProperties", OfficeNamespace);
                     _writer.WriteElementString("Author", OfficeNamespace, _workbook.Author);
                     _writer.WriteElementString("LastAuthor", OfficeNamespace, _workbook.LastAuthor);
-                    _writer.WriteElementString("Created", OfficeNamespace, _created.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
+                    if (_workbook.Created != null)
+                    {
+                        _writer.WriteElementString("Created", OfficeNamespace, DateTime.Parse(_workbook.Created, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
+                    }
                     _writer.WriteEndElement();
 
                     _writer.WriteStartElement("Styles");
