@@ -251,9 +251,8 @@ namespace TestConsoleApp
             {
                 _deserilizedReport = (Report)_serializer.Deserialize(FileName);
             }
-            catch (Exception _ex)
+            catch (Exception)
             {
-                _ex = null;
             }
 
             if (_deserilizedReport != null)
