@@ -263,7 +263,7 @@ namespace TestConsoleApp
                 Console.WriteLine("Report One:");
                 Console.WriteLine(string.Format("{0}|{1,-24}|{2}", "ColOne", "ColTwo", "ColThree"));
                 Console.WriteLine(string.Format("{0}|", _deserilizedReport.OneRow.ColOne)
-                                + string.Format("{0:-24}", string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}|", _deserilizedReport.OneRow.ColTwo))
+                                + string.Format("{0,-24}", string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}|", _deserilizedReport.OneRow.ColTwo))
                                 + string.Format("{0:0.00}", _deserilizedReport.OneRow.ColThree)
                                 );
 
@@ -272,7 +272,7 @@ namespace TestConsoleApp
                 {
                     Console.WriteLine(string.Format("{0}|{1,-24}|{2}", "ColOne", "ColTwo", "ColThree"));
                     Console.WriteLine(string.Format("{0}|", _row.ColOne)
-                                    + string.Format("{0:-24}", string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}|", _row.ColTwo))
+                                    + string.Format("{0,-24}", string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}|", _row.ColTwo))
                                     + string.Format("{0:0.00}", _row.ColThree)
                                     );
                 }
@@ -282,7 +282,7 @@ namespace TestConsoleApp
                 {
                     Console.WriteLine(string.Format("{0}|{1,-24}|{2}", "ColOne", "ColTwo", "ColThree"));
                     Console.WriteLine(string.Format("{0}|", _row.ColOne)
-                                    + string.Format("{0:-24}", string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}|", _row.ColTwo))
+                                    + string.Format("{0,-24}", string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}|", _row.ColTwo))
                                     + string.Format("{0:0.00}", _row.ColThree)
                                     );
                 }
